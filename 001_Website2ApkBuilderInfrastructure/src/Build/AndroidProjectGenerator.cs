@@ -74,7 +74,7 @@ public class AndroidProjectGenerator
 
         // Permissions
         var permissions = new HashSet<string>(project.SelectedPermissions, StringComparer.OrdinalIgnoreCase);
-        if (project.SourceType == WebsiteSourceType.Url || project.RequireInternetAccess)
+        if (project.SourceType == WebsiteSourceType.WebUrl || project.RequireInternetAccess)
         {
             permissions.Add("android.permission.INTERNET");
             permissions.Add("android.permission.ACCESS_NETWORK_STATE");

@@ -1,5 +1,3 @@
-using Website2ApkBuilder.Core.Settings;
-
 // Defines the IConfigurationService interface
 namespace Website2ApkBuilder.Infrastructure.Configuration
 {

@@ -515,8 +515,8 @@ namespace Web2APKStudio.ViewModels
                 // tag is "chromium".
                 string logs = await _deviceService.GetFilteredLogsAsync(
                     SelectedDevice.Serial, 
-                    lines: 150, 
-                    tag: LogFilterTag);
+                    maxLines: 150, 
+                    filterTag: LogFilterTag);
                 
                 DeviceLogs = logs;
             }

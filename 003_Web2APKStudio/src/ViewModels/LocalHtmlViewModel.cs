@@ -532,7 +532,7 @@ namespace Web2APKStudio.ViewModels
                 var projectName = new DirectoryInfo(sourcePath).Name;
                 // Analyzes the chosen folder in place and synchronously, using the folder's name
                 // as the project name.
-                var result = _importService.AnalyzeDirectory(sourcePath, projectName, sourceZipPath: sourcePath, importType: "Folder");
+                var result = _importService.AnalyzeDirectory(sourcePath, projectName, sourcePath: sourcePath, importType: "Folder");
                 ApplyImportResult(result, false);
             }
         }
@@ -848,7 +848,7 @@ namespace Web2APKStudio.ViewModels
                 var projectName = new System.IO.DirectoryInfo(projectDir).Name;
                 // Re-analyzes the whole project root rather than the previously selected root, so
                 // the analysis can pick up the output the build just generated.
-                var result = _importService.AnalyzeDirectory(projectDir, projectName, sourceZipPath: projectDir, importType: "Folder");
+                var result = _importService.AnalyzeDirectory(projectDir, projectName, sourcePath: projectDir, importType: "Folder");
                 ApplyImportResult(result, false);
             }
             catch (Exception ex)

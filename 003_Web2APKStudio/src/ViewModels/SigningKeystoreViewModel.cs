@@ -67,7 +67,7 @@ namespace Web2APKStudio.ViewModels
             if (dialog.ShowDialog() == true)
             {
                 Project.CustomKeystorePath = dialog.FileName;
-                Project.SigningMode = SigningMode.CustomKeystore;
+                Project.SigningMode = SigningMode.CustomRelease;
                 _logger.LogInfo($"Selected custom keystore: {dialog.FileName}");
             }
         }
@@ -112,7 +112,7 @@ namespace Web2APKStudio.ViewModels
                     Project.KeystorePassword = password;
                     Project.KeyAlias = alias;
                     Project.KeyPassword = password;
-                    Project.SigningMode = SigningMode.CustomKeystore;
+                    Project.SigningMode = SigningMode.CustomRelease;
                 }
             }
         }

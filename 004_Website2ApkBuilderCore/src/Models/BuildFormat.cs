@@ -1,6 +1,6 @@
 namespace Website2ApkBuilder.Core.Models;
 
 /// <summary>
-/// Values follow declaration order; APK is 0, so reordering changes stored numbers.
+/// Values follow declaration order; Apk is 0, so reordering changes stored numbers.
 /// </summary>
-public enum BuildFormat { APK, AAB }
+public enum BuildFormat { Apk, Aab }

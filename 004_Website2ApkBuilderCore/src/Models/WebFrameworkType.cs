@@ -1,6 +1,6 @@
 namespace Website2ApkBuilder.Core.Models;
 
 /// <summary>
-/// StaticHtml has value 0; inserting members earlier shifts every later value.
+/// None (static HTML) has value 0; inserting members earlier shifts every later value.
 /// </summary>
-public enum WebFrameworkType { StaticHtml, Vite, React, Vue, Angular, NextJs, Nuxt, Svelte, Custom }
+public enum WebFrameworkType { None, Unknown, ViteReact, ViteVue, ViteSvelte, ViteGeneric, React, Vue, Angular, NextExport, Nuxt }

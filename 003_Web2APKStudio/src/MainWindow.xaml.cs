@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Web2APKStudio
+{
+    public partial class MainWindow : Window
+    {
+        public MainWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
