@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Win32;
 using Website2ApkBuilder.Core.Interfaces;
 using Website2ApkBuilder.Core.Models;
+using Website2ApkBuilder.Infrastructure.Configuration;
 
 namespace Web2APKStudio.ViewModels;
 
@@ -117,7 +118,8 @@ public class BuildExportViewModel : ViewModelBase
         IAndroidBuildService buildService,
         ILoggerService logger,
         ILicenseService licenseService,
-        INavigationService navigationService)
+        INavigationService navigationService,
+        IConfigurationService configurationService)
     {
         _projectService = projectService;
         _diagnosticService = diagnosticService;
@@ -150,12 +152,13 @@ public class BuildExportViewModel : ViewModelBase
         ActivateProCommand = new RelayCommand(() => _navigationService.NavigateTo("Settings"));
         OpenDeviceManagerCommand = new RelayCommand(() => _navigationService.NavigateTo("DeviceManager"));
 
-        // A blank output folder defaults to a folder on the desktop, and that default is written
-        // into the project.
+        // A blank output folder defaults to the one saved in Settings, else to a folder on the
+        // desktop, and that default is written into the project.
         if (string.IsNullOrWhiteSpace(Project.OutputDirectory))
         {
             var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-            Project.OutputDirectory = Path.Combine(desktop, "Web2APK_Builds");
+            var savedDefault = configurationService.Settings.DefaultOutputFolder;
+            Project.OutputDirectory = !string.IsNullOrWhiteSpace(savedDefault) ? savedDefault : Path.Combine(desktop, "Web2APK_Builds");
         }
 
         // The result is discarded, but RefreshDevicesAsync catches every exception itself.
