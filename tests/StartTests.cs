@@ -23,11 +23,12 @@ public class StartTests
             ["WebViewSettings"] = typeof(WebViewSettingsViewModel), ["Permissions"] = typeof(PermissionsViewModel),
             ["Monetization"] = typeof(MonetizationViewModel), ["PushNotifications"] = typeof(PushNotificationsViewModel),
             ["SigningKeystore"] = typeof(SigningKeystoreViewModel), ["BuildExport"] = typeof(BuildExportViewModel),
+            ["DeviceManager"] = typeof(DeviceManagerViewModel),
             ["Projects"] = typeof(ProjectsViewModel), ["Settings"] = typeof(SettingsViewModel), ["About"] = typeof(AboutViewModel),
         };
 
         Assert.Equal(14, main.NavigationItems.Count);
-        foreach (var item in main.NavigationItems.Where(i => i.Key != "DeviceManager"))
+        foreach (var item in main.NavigationItems)
         {
             main.NavigateCommand.Execute(item.Key);
             Assert.IsType(expected[item.Key], navigation.CurrentView);

@@ -3,6 +3,7 @@ using Web2APKStudio.ViewModels;
 using Website2ApkBuilder.Core.Interfaces;
 using Website2ApkBuilder.Infrastructure.Build;
 using Website2ApkBuilder.Infrastructure.Configuration;
+using Website2ApkBuilder.Infrastructure.Devices;
 using Website2ApkBuilder.Infrastructure.Diagnostics;
 using Website2ApkBuilder.Infrastructure.Import;
 using Website2ApkBuilder.Infrastructure.Keystore;
@@ -28,6 +29,7 @@ namespace Web2APKStudio.Services
             services.AddSingleton<IEnvironmentDiagnosticService, EnvironmentDiagnosticService>();
             services.AddSingleton<IKeystoreService, KeystoreService>();
             services.AddSingleton<IAndroidBuildService, AndroidBuildService>();
+            services.AddSingleton<IAndroidDeviceService, AndroidDeviceService>();
             services.AddSingleton<IWebsiteImportService, WebsiteImportService>();
             services.AddSingleton<ILicenseService, LicenseService>();
 
