@@ -156,15 +156,15 @@ public class WizardTests
         var internet = screen.AllPermissions.Single(r => r.Name == "android.permission.INTERNET");
         var camera = screen.AllPermissions.Single(r => r.Name == "android.permission.CAMERA");
 
-        internet.IsSelected = false;
-        camera.IsSelected = true;
+        screen.TogglePermissionCommand.Execute(internet);
+        screen.TogglePermissionCommand.Execute(camera);
         Assert.DoesNotContain("android.permission.INTERNET", screen.Project.SelectedPermissions);
         Assert.Contains("android.permission.CAMERA", screen.Project.SelectedPermissions);
 
         services.GetRequiredService<IProjectService>().CreateNewProject();
         Assert.True(screen.AllPermissions.Single(r => r.Name == "android.permission.INTERNET").IsSelected);
         Assert.False(screen.AllPermissions.Single(r => r.Name == "android.permission.CAMERA").IsSelected);
-        screen.AllPermissions.Single(r => r.Name == "android.permission.WAKE_LOCK").IsSelected = true;
+        screen.TogglePermissionCommand.Execute(screen.AllPermissions.Single(r => r.Name == "android.permission.WAKE_LOCK"));
         Assert.Contains("android.permission.WAKE_LOCK", services.GetRequiredService<IProjectService>().CurrentProject.SelectedPermissions);
     }
 }
