@@ -83,6 +83,26 @@ public class DeviceTests
     }
 
     [Fact]
+    public async Task InstallButtonEnablesOnceDeviceIsFoundAndApkChosen()
+    {
+        using var workspace = new TestWorkspace();
+        using var services = workspace.BuildServices(sdkPath: workspace.CreateSdk());
+        await services.GetRequiredService<IEnvironmentDiagnosticService>().RefreshDiagnosticsAsync();
+        var screen = services.GetRequiredService<DeviceManagerViewModel>();
+        var raised = 0;
+        screen.InstallApkCommand.CanExecuteChanged += (s, e) => raised++;
+        var apk = workspace.PathOf("app.apk");
+        using (var archive = ZipFile.Open(apk, ZipArchiveMode.Create)) archive.CreateEntry("classes.dex");
+
+        screen.SelectedApkPath = apk;
+        Assert.False(screen.InstallApkCommand.CanExecute(null));
+
+        await screen.InitializeAsync();
+        Assert.True(raised > 0);
+        Assert.True(screen.InstallApkCommand.CanExecute(null));
+    }
+
+    [Fact]
     public async Task WirelessConnectionIsListedOnNextRefresh()
     {
         using var workspace = new TestWorkspace();

@@ -76,5 +76,8 @@ public class SigningBuildTests
         var screen = services.GetRequiredService<BuildExportViewModel>();
 
         Assert.Equal(workspace.PathOf("builds"), screen.Project.OutputDirectory);
+
+        services.GetRequiredService<IProjectService>().CreateNewProject();
+        Assert.Equal(workspace.PathOf("builds"), screen.Project.OutputDirectory);
     }
 }

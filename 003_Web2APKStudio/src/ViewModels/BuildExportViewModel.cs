@@ -130,7 +130,11 @@ public class BuildExportViewModel : ViewModelBase
 
         Title = "Build & Export";
 
-        _projectService.CurrentProjectChanged += (s, p) => OnPropertyChanged(nameof(Project));
+        _projectService.CurrentProjectChanged += (s, p) =>
+        {
+            FillBlankOutputDirectory(configurationService);
+            OnPropertyChanged(nameof(Project));
+        };
         // Every licence-derived property has to be raised here; a new one not listed would show
         // stale values after activation or a quota change.
         _licenseService.LicenseChanged += (s, st) =>
@@ -152,17 +156,36 @@ public class BuildExportViewModel : ViewModelBase
         ActivateProCommand = new RelayCommand(() => _navigationService.NavigateTo("Settings"));
         OpenDeviceManagerCommand = new RelayCommand(() => _navigationService.NavigateTo("DeviceManager"));
 
-        // A blank output folder defaults to the one saved in Settings, else to a folder on the
-        // desktop, and that default is written into the project.
+        // The commands' CanExecute read IsBusy and CanInstallOnDevice, so the buttons are
+        // re-queried whenever either changes.
+        PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName is nameof(IsBusy) or nameof(CanInstallOnDevice))
+            {
+                ((RelayCommand)StartBuildCommand).RaiseCanExecuteChanged();
+                ((RelayCommand)CancelBuildCommand).RaiseCanExecuteChanged();
+                ((RelayCommand)InstallOnDeviceCommand).RaiseCanExecuteChanged();
+            }
+        };
+
+        FillBlankOutputDirectory(configurationService);
+
+        // The result is discarded, but RefreshDevicesAsync catches every exception itself.
+        _ = RefreshDevicesAsync();
+    }
+
+    /// <summary>
+    /// A blank output folder defaults to the one saved in Settings, else to a folder on the
+    /// desktop, and that default is written into the project.
+    /// </summary>
+    private void FillBlankOutputDirectory(IConfigurationService configurationService)
+    {
         if (string.IsNullOrWhiteSpace(Project.OutputDirectory))
         {
             var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
             var savedDefault = configurationService.Settings.DefaultOutputFolder;
             Project.OutputDirectory = !string.IsNullOrWhiteSpace(savedDefault) ? savedDefault : Path.Combine(desktop, "Web2APK_Builds");
         }
-
-        // The result is discarded, but RefreshDevicesAsync catches every exception itself.
-        _ = RefreshDevicesAsync();
     }
 
     private void ExecuteBrowseOutput()

@@ -209,6 +209,19 @@ namespace Web2APKStudio.ViewModels
             FetchLogsCommand = new RelayCommand(async () => await FetchLogsAsync(), () => CanTestDevice);
             ClearLogsCommand = new RelayCommand(() => DeviceLogs = string.Empty);
 
+            // The commands' CanExecute read these values, so the buttons are re-queried whenever
+            // one of them changes.
+            PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName is nameof(IsBusy) or nameof(CanTestDevice) or nameof(HasSelectedApk) or nameof(LaunchPackageName))
+                {
+                    ((RelayCommand)InstallApkCommand).RaiseCanExecuteChanged();
+                    ((RelayCommand)LaunchAppCommand).RaiseCanExecuteChanged();
+                    ((RelayCommand)CaptureScreenshotCommand).RaiseCanExecuteChanged();
+                    ((RelayCommand)FetchLogsCommand).RaiseCanExecuteChanged();
+                }
+            };
+
             // Auto-populate package name from current project
             if (!string.IsNullOrWhiteSpace(_projectService.CurrentProject.PackageName))
             {

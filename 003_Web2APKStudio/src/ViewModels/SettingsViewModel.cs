@@ -174,6 +174,13 @@ public class SettingsViewModel : ViewModelBase
             OnPropertyChanged(nameof(ActivationDateText));
         };
 
+        // The header's theme toggle changes the theme too, so the radio buttons follow it.
+        _themeService.ThemeChanged += (s, t) =>
+        {
+            OnPropertyChanged(nameof(IsDarkTheme));
+            OnPropertyChanged(nameof(IsLightTheme));
+        };
+
         // Only an already activated license gets a preset message; the free edition starts with an
         // empty one.
         if (_licenseService.IsPro)
