@@ -59,8 +59,7 @@ public sealed class TestWorkspace : IDisposable
     /// <summary>bin/java.exe, javac.exe, keytool.exe and jarsigner.exe link to this machine's JDK 17.</summary>
     public string CreateJdk()
     {
-        var javaOnPath = (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(':')
-            .Select(dir => Path.Combine(dir, "java")).First(File.Exists);
+        var javaOnPath = OnPath("java");
         var realBin = Path.GetDirectoryName(File.ResolveLinkTarget(javaOnPath, true)?.FullName ?? javaOnPath)!;
         var home = PathOf("jdk");
         Directory.CreateDirectory(Path.Combine(home, "bin"));
@@ -70,6 +69,10 @@ public sealed class TestWorkspace : IDisposable
         }
         return home;
     }
+
+    /// <summary>The first file of that name in a PATH folder.</summary>
+    public static string OnPath(string tool) => (Environment.GetEnvironmentVariable("PATH") ?? string.Empty).Split(':')
+        .Select(dir => Path.Combine(dir, tool)).First(File.Exists);
 
     /// <summary>
     /// An SDK folder whose platform-tools/adb.exe is the adb stand-in from stubs/. With build

@@ -131,6 +131,39 @@ public class WizardTests
     }
 
     [Fact]
+    public async Task ProductionBuildRunsBuildScriptAndSelectsDist()
+    {
+        using var workspace = new TestWorkspace();
+        var previousDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", workspace.PathOf("localappdata"));
+        try
+        {
+            var nodeDir = Directory.CreateDirectory(workspace.PathOf("localappdata", "Programs", "nodejs")).FullName;
+            File.CreateSymbolicLink(Path.Combine(nodeDir, "node.exe"), TestWorkspace.OnPath("node"));
+            File.CreateSymbolicLink(Path.Combine(nodeDir, "npm.cmd"), TestWorkspace.OnPath("npm"));
+            workspace.WriteFile("app/package.json", "{\"scripts\":{\"build\":\"node build.js\"},\"dependencies\":{\"vite\":\"^5.0.0\",\"react\":\"^18.0.0\"}}");
+            workspace.WriteFile("app/build.js", "require('fs').mkdirSync('dist',{recursive:true});require('fs').writeFileSync('dist/index.html','<html><body>built</body></html>');");
+            Directory.CreateDirectory(workspace.PathOf("app", "node_modules"));
+            using var services = workspace.BuildServices();
+            await services.GetRequiredService<IEnvironmentDiagnosticService>().RefreshDiagnosticsAsync();
+            var screen = services.GetRequiredService<LocalHtmlViewModel>();
+
+            screen.LocalHtmlDirectoryInput = workspace.PathOf("app");
+            Assert.True(screen.CanRunProductionBuild);
+            screen.BuildProductionWebsiteCommand.Execute(null);
+            for (var waited = 0; screen.IsBuildingWebsite && waited < 600; waited++) await Task.Delay(100);
+
+            Assert.True(File.Exists(workspace.PathOf("app", "dist", "index.html")));
+            Assert.Equal(workspace.PathOf("app", "dist"), screen.Project.LocalHtmlDirectory);
+            Assert.True(screen.IsBuildReady);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", previousDataHome);
+        }
+    }
+
+    [Fact]
     public void PaletteSetsItsFiveColoursAndUnknownPaletteChangesNone()
     {
         using var workspace = new TestWorkspace();

@@ -85,9 +85,8 @@ namespace Web2APKStudio.ViewModels
             {
                 if (_envService?.EnvironmentInfo.IsNodeInstalled ?? false)
                 {
-                    var scriptName = _lastImportResult?.FrameworkInfo.BuildScript ?? "build";
                     var versionInfo = !string.IsNullOrEmpty(_envService.EnvironmentInfo.NpmVersion) ? $" (npm {_envService.EnvironmentInfo.NpmVersion})" : "";
-                    return $"Node.js ({_envService.EnvironmentInfo.NodeVersion}){versionInfo} detected. Click to run 'npm run {scriptName}'.";
+                    return $"Node.js ({_envService.EnvironmentInfo.NodeVersion}){versionInfo} detected. Click to run 'npm run build'.";
                 }
                 return "Node.js runtime not detected on PATH. Install Node.js to enable in-app builds.";
             }
@@ -812,14 +811,14 @@ namespace Web2APKStudio.ViewModels
                     _logger.LogSuccess("[Website Build] ✓ 'npm install' completed.");
                 }
 
-                // 2. Run production build
-                var buildScript = _lastImportResult.FrameworkInfo.BuildScript ?? "build";
-                _logger.LogInfo($"[Website Build] Running production build: 'npm run {buildScript}'...");
+                // 2. Run production build. The detection reads only the script named "build"
+                // (BuildScript holds its command text), so that script is run by its name.
+                _logger.LogInfo("[Website Build] Running production build: 'npm run build'...");
 
                 var buildInfo = new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = npmCmd,
-                    ArgumentList = { "run", buildScript },
+                    ArgumentList = { "run", "build" },
                     WorkingDirectory = projectDir,
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
