@@ -9,10 +9,24 @@ namespace Web2APKStudio.Tests;
 [Collection("Environment")]
 public class DeviceTests
 {
-    private static async Task<(ServiceProvider Services, DeviceManagerViewModel Screen)> OpenDeviceScreen(TestWorkspace workspace, bool withAdb = true)
+    /// <summary>The program's container on an SDK folder, after its diagnostics have run.</summary>
+    private static async Task<ServiceProvider> StartServices(TestWorkspace workspace, bool withAdb = true)
     {
         var services = workspace.BuildServices(sdkPath: workspace.CreateSdk(withAdb));
         await services.GetRequiredService<IEnvironmentDiagnosticService>().RefreshDiagnosticsAsync();
+        return services;
+    }
+
+    private static string WriteApk(TestWorkspace workspace, string name)
+    {
+        var apk = workspace.PathOf(name);
+        using (var archive = ZipFile.Open(apk, ZipArchiveMode.Create)) archive.CreateEntry("classes.dex");
+        return apk;
+    }
+
+    private static async Task<(ServiceProvider Services, DeviceManagerViewModel Screen)> OpenDeviceScreen(TestWorkspace workspace, bool withAdb = true)
+    {
+        var services = await StartServices(workspace, withAdb);
         var screen = services.GetRequiredService<DeviceManagerViewModel>();
         await screen.InitializeAsync();
         return (services, screen);
@@ -54,8 +68,7 @@ public class DeviceTests
         using var workspace = new TestWorkspace();
         var (services, screen) = await OpenDeviceScreen(workspace);
         using var _ = services;
-        var apk = workspace.PathOf("app.apk");
-        using (var archive = ZipFile.Open(apk, ZipArchiveMode.Create)) archive.CreateEntry("classes.dex");
+        var apk = WriteApk(workspace, "app.apk");
 
         screen.SelectedApkPath = apk;
         await screen.InstallApkAsync();
@@ -86,13 +99,11 @@ public class DeviceTests
     public async Task InstallButtonEnablesOnceDeviceIsFoundAndApkChosen()
     {
         using var workspace = new TestWorkspace();
-        using var services = workspace.BuildServices(sdkPath: workspace.CreateSdk());
-        await services.GetRequiredService<IEnvironmentDiagnosticService>().RefreshDiagnosticsAsync();
+        using var services = await StartServices(workspace);
         var screen = services.GetRequiredService<DeviceManagerViewModel>();
         var raised = 0;
         screen.InstallApkCommand.CanExecuteChanged += (s, e) => raised++;
-        var apk = workspace.PathOf("app.apk");
-        using (var archive = ZipFile.Open(apk, ZipArchiveMode.Create)) archive.CreateEntry("classes.dex");
+        var apk = WriteApk(workspace, "app.apk");
 
         screen.SelectedApkPath = apk;
         Assert.False(screen.InstallApkCommand.CanExecute(null));
@@ -122,11 +133,9 @@ public class DeviceTests
     public async Task BuildScreenDeviceListAndInstallUseSameAdb()
     {
         using var workspace = new TestWorkspace();
-        using var services = workspace.BuildServices(sdkPath: workspace.CreateSdk());
-        await services.GetRequiredService<IEnvironmentDiagnosticService>().RefreshDiagnosticsAsync();
+        using var services = await StartServices(workspace);
         var build = services.GetRequiredService<IAndroidBuildService>();
-        var apk = workspace.PathOf("built.apk");
-        using (var archive = ZipFile.Open(apk, ZipArchiveMode.Create)) archive.CreateEntry("classes.dex");
+        var apk = WriteApk(workspace, "built.apk");
 
         Assert.Equal(new[] { "emulator-5554" }, await build.GetConnectedDevicesAsync());
         Assert.True(await build.InstallOnDeviceAsync(apk, "emulator-5554"));
