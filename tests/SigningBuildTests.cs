@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Web2APKStudio.ViewModels;
 using Website2ApkBuilder.Core.Interfaces;
 using Website2ApkBuilder.Core.Models;
+using Website2ApkBuilder.Infrastructure.Build;
 using Website2ApkBuilder.Infrastructure.Configuration;
 
 namespace Web2APKStudio.Tests;
@@ -21,6 +22,9 @@ public class SigningBuildTests
         Assert.True(await keystores.GenerateKeystoreAsync(new KeystoreGenerationOptions { OutputPath = path, Alias = "upload", KeystorePassword = "s3cret-pass" }));
         Assert.True(await keystores.ValidateKeystoreAsync(path, "s3cret-pass", "upload", "s3cret-pass"));
         Assert.False(await keystores.ValidateKeystoreAsync(path, "wrong-pass", "upload", "wrong-pass"));
+
+        var commaPath = workspace.PathOf("keys", "comma.jks");
+        Assert.True(await keystores.GenerateKeystoreAsync(new KeystoreGenerationOptions { OutputPath = commaPath, Alias = "upload", KeystorePassword = "s3cret-pass", Organization = "Acme, Inc.", OrganizationalUnit = "R+D=1" }));
 
         var shortPath = workspace.PathOf("keys", "short.jks");
         Assert.False(await keystores.GenerateKeystoreAsync(new KeystoreGenerationOptions { OutputPath = shortPath, Alias = "upload", KeystorePassword = "12345" }));
@@ -63,6 +67,20 @@ public class SigningBuildTests
         Assert.StartsWith("Cannot build APK", missingScript.ErrorMessage);
         Assert.Contains("js/missing-bundle.js", missingScript.ErrorMessage);
         Assert.Equal(workspacesBefore, Directory.GetDirectories(Path.GetTempPath(), "Web2APK_Build_*").Length);
+    }
+
+    [Fact]
+    public void GeneratedStringsEscapeQuotesForTheResourceCompiler()
+    {
+        using var workspace = new TestWorkspace();
+        var project = new ProjectConfiguration { AppTitle = "Bob's \"Best\" App", ExitPromptMessage = "Don't go" };
+
+        // strings.xml is written before the launcher icons, which need WPF imaging.
+        Record.Exception(() => new AndroidProjectGenerator(workspace.Logger).GenerateProject(project, workspace.PathOf("gen")));
+
+        var strings = File.ReadAllText(workspace.PathOf("gen", "res", "values", "strings.xml"));
+        Assert.Contains(@">Bob\'s \""Best\"" App</string>", strings);
+        Assert.Contains(@">Don\'t go</string>", strings);
     }
 
     [Fact]

@@ -580,8 +580,8 @@ namespace Website2ApkBuilder.Infrastructure.Build
             // must come after the archive path.
             string jarsigArgs = $"-keystore \"{keyPath}\" -storepass {QuoteArgument(ksPass)} -keypass {QuoteArgument(keyPass)} \"{signedAab}\" {QuoteArgument(keyAlias)}";
             var (jc, jo, je) = await RunProcessAsync(tools.Jarsigner, jarsigArgs, buildDir, cancellationToken);
-            if (jc != 0) _logger.LogWarning("jarsigner warning: " + je + " " + jo);
-            else _logger.LogSuccess("AAB bundle signed with jarsigner successfully.");
+            if (jc != 0) throw new InvalidOperationException("jarsigner signing failed: " + je + " " + jo);
+            _logger.LogSuccess("AAB bundle signed with jarsigner successfully.");
 
             return signedAab;
         }
@@ -686,8 +686,8 @@ namespace Website2ApkBuilder.Infrastructure.Build
                 if (Directory.Exists(buildToolsDir))
                 {
                     // Folders are tried in descending text order of their names. The first one
-                    // holding aapt2, zipalign, some form of d8 and some form of apksigner supplies
-                    // all of them together.
+                    // holding aapt2, zipalign and the d8 and apksigner jars, which java runs,
+                    // supplies all of them together.
                     var versions = Directory.GetDirectories(buildToolsDir).OrderByDescending(x => Path.GetFileName(x));
                     foreach (var v in versions)
                     {
@@ -700,18 +700,16 @@ namespace Website2ApkBuilder.Infrastructure.Build
 
                         if (File.Exists(a2) && File.Exists(zal))
                         {
-                            if (File.Exists(d8Jar) || File.Exists(d8))
+                            if (File.Exists(d8Jar))
                             {
-                                if (File.Exists(signJar) || File.Exists(sign))
+                                if (File.Exists(signJar))
                                 {
                                     tools.Aapt2 = a2;
                                     tools.D8 = d8;
-                                    // Holds the jar when it exists, otherwise the .bat launcher
-                                    // path. The same applies to ApkSignerJar below.
-                                    tools.D8Jar = File.Exists(d8Jar) ? d8Jar : d8;
+                                    tools.D8Jar = d8Jar;
                                     tools.ZipAlign = zal;
                                     tools.ApkSigner = sign;
-                                    tools.ApkSignerJar = File.Exists(signJar) ? signJar : sign;
+                                    tools.ApkSignerJar = signJar;
                                     break;
                                 }
                             }
@@ -856,7 +854,17 @@ namespace Website2ApkBuilder.Infrastructure.Build
             var stdoutTask = proc.StandardOutput.ReadToEndAsync();
             var stderrTask = proc.StandardError.ReadToEndAsync();
 
-            await proc.WaitForExitAsync(cancellationToken);
+            try
+            {
+                await proc.WaitForExitAsync(cancellationToken);
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled tool is stopped with its children, so none keeps workspace files open.
+                proc.Kill(entireProcessTree: true);
+                proc.WaitForExit();
+                throw;
+            }
             string stdout = await stdoutTask;
             string stderr = await stderrTask;
 

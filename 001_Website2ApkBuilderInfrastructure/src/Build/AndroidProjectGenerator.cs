@@ -805,7 +805,7 @@ public class MainActivity extends Activity {{
 
         if (url.startsWith(""tel:"") || url.startsWith(""mailto:"") || url.startsWith(""sms:"") || url.startsWith(""whatsapp:"") || url.startsWith(""intent:"")) {{
             try {{
-                Intent intent = new Intent(Intent.ACTION_VIEW, Uri.parse(url));
+                Intent intent = url.startsWith(""intent:"") ? Intent.parseUri(url, Intent.URI_INTENT_SCHEME) : new Intent(Intent.ACTION_VIEW, Uri.parse(url));
                 startActivity(intent);
                 return true;
             }} catch (Exception e) {{
@@ -880,8 +880,8 @@ public class MainActivity extends Activity {{
         => val.Replace("&", "&amp;")
                .Replace("<", "&lt;")
                .Replace(">", "&gt;")
-               .Replace("\"", "&quot;")
-               .Replace("'", "&apos;");
+               .Replace("\"", "\\\"")
+               .Replace("'", "\\'");
 
     private static string EscapeJavaString(string val)
         => val.Replace("\\", "\\\\")
@@ -894,6 +894,6 @@ public class MainActivity extends Activity {{
         if (string.IsNullOrWhiteSpace(hex)) return defaultHex;
         hex = hex.Trim();
         if (!hex.StartsWith("#")) hex = "#" + hex;
-        return hex;
+        return System.Text.RegularExpressions.Regex.IsMatch(hex, "^#([0-9A-Fa-f]{3,4}|[0-9A-Fa-f]{6}|[0-9A-Fa-f]{8})$") ? hex : defaultHex;
     }
 }

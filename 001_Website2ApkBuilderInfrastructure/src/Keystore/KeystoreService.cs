@@ -137,7 +137,10 @@ public class KeystoreService : IKeystoreService
         // Years below 1 are raised to 1, and leap days are ignored. For example, 25 years gives
         // 9125 days.
         var validityDays = Math.Max(1, options.ValidityYears) * 365;
-        var dname = $"CN={options.CommonName},OU={options.OrganizationalUnit},O={options.Organization},L={options.City},ST={options.State},C={options.CountryCode}";
+        // Commas, plus and equals signs and the name's other special characters are escaped with a
+        // backslash, so "Acme, Inc." stays one organization name.
+        static string Dn(string? value) => System.Text.RegularExpressions.Regex.Replace(value ?? string.Empty, @"[,+=""\\<>;]", @"\$0");
+        var dname = $"CN={Dn(options.CommonName)},OU={Dn(options.OrganizationalUnit)},O={Dn(options.Organization)},L={Dn(options.City)},ST={Dn(options.State)},C={Dn(options.CountryCode)}";
 
         _logger.LogInfo($"Generating production RSA 2048-bit keystore: {Path.GetFileName(options.OutputPath)} (alias: {options.Alias})");
 

@@ -156,16 +156,14 @@ namespace Website2ApkBuilder.Infrastructure.Storage
                 LastOpened = DateTime.Now
             });
 
-            // Save to standard configuration list
-            if (!_configurationService.Settings.RecentProjects.Contains(filePath))
+            // Save to standard configuration list, moving an earlier entry for the path to the top
+            _configurationService.Settings.RecentProjects.RemoveAll(x => x.Equals(filePath, StringComparison.OrdinalIgnoreCase));
+            _configurationService.Settings.RecentProjects.Insert(0, filePath);
+            if (_configurationService.Settings.RecentProjects.Count > 10)
             {
-                _configurationService.Settings.RecentProjects.Insert(0, filePath);
-                if (_configurationService.Settings.RecentProjects.Count > 10)
-                {
-                    _configurationService.Settings.RecentProjects.RemoveAt(_configurationService.Settings.RecentProjects.Count - 1);
-                }
-                _configurationService.Save();
+                _configurationService.Settings.RecentProjects.RemoveAt(_configurationService.Settings.RecentProjects.Count - 1);
             }
+            _configurationService.Save();
         }
 
         private void LoadRecentProjects()
