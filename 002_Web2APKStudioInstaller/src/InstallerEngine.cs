@@ -182,11 +182,15 @@ public static class InstallerEngine
             string? currentExe = Process.GetCurrentProcess().MainModule?.FileName;
             string batFile = Path.Combine(Path.GetTempPath(), "web2apk_uninstall.cmd");
             
-            // The one-second wait lets this process exit and release its locked files before rd
-            // runs. Doubling % stops cmd from expanding variables inside the paths. The script
-            // deletes itself last.
+            // The script waits, a second at a time, until this process has exited and released
+            // its locked files, however long the closing message stays open, before rd runs.
+            // Doubling % stops cmd from expanding variables inside the paths. The script deletes
+            // itself last.
             string batContent = $@"@echo off
+:wait
 timeout /t 1 /nobreak >nul
+tasklist /fi ""PID eq {Environment.ProcessId}"" | find ""{Environment.ProcessId}"" >nul
+if not errorlevel 1 goto wait
 rd /s /q ""{installDir.Replace("%", "%%")}""
 del ""{batFile.Replace("%", "%%")}""
 ";
