@@ -51,6 +51,9 @@ public class DashboardProjectsSettingsTests
 
         Assert.False(await projects.OpenProjectAsync(workspace.PathOf("missing.w2a")));
         Assert.Same(opened, projects.CurrentProject);
+
+        services.GetRequiredService<DashboardViewModel>().OpenRecentProjectCommand.Execute(new RecentProjectItem { FilePath = workspace.PathOf("missing.w2a") });
+        Assert.IsNotType<WebsiteUrlViewModel>(services.GetRequiredService<INavigationService>().CurrentView);
     }
 
     [Fact]

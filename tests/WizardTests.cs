@@ -81,6 +81,7 @@ public class WizardTests
         Assert.Equal(beta.FullPath, screen.Project.LocalHtmlDirectory);
         Assert.Equal("index.html", screen.Project.LocalHtmlEntryPoint);
         Assert.Equal(WebsiteSourceType.LocalHtml, screen.Project.SourceType);
+        Assert.True(screen.HasIndexHtml);
     }
 
     [Fact]

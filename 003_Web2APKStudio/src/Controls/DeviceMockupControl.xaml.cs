@@ -36,6 +36,13 @@ namespace Web2APKStudio.Controls
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
+            // Loaded again with the same data context, the control takes back the project that
+            // unloading released.
+            if (_currentProject == null && DataContext is ProjectConfiguration project)
+            {
+                _currentProject = project;
+                _currentProject.PropertyChanged += OnProjectPropertyChanged;
+            }
             UpdatePhonePreview();
         }
 

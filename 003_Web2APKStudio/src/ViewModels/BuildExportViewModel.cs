@@ -330,6 +330,10 @@ public class BuildExportViewModel : ViewModelBase
                 BuildStatusText = "Installation failed. Check ADB device authorization.";
             }
         }
+        catch (Exception ex)
+        {
+            BuildStatusText = $"Installation error: {ex.Message}";
+        }
         finally
         {
             // Restores IsBusy whatever the outcome of the install.

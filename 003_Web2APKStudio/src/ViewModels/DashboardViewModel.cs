@@ -47,13 +47,11 @@ public class DashboardViewModel : ViewModelBase
 
         CreateNewProjectCommand = new RelayCommand(ExecuteCreateNewProject);
         OpenProjectCommand = new RelayCommand(async () => await ExecuteOpenProjectAsync());
-        // A null item is ignored. The result of OpenProjectAsync is not checked here, so
-        // navigation always follows.
+        // A null item is ignored, and navigation follows only when the project opened.
         OpenRecentProjectCommand = new RelayCommand<RecentProjectItem>(async (item) =>
         {
-            if (item != null)
+            if (item != null && await _projectService.OpenProjectAsync(item.FilePath))
             {
-                await _projectService.OpenProjectAsync(item.FilePath);
                 _navigationService.NavigateTo("WebsiteUrl");
             }
         });

@@ -362,9 +362,15 @@ namespace Web2APKStudio.ViewModels
             try
             {
                 await _deviceService.RestartAdbServerAsync();
-                // The refresh clears IsBusy in its own finally before returning. The finally here
-                // covers a restart call that throws.
+                // The refresh clears IsBusy in its own finally before returning. The catch and
+                // finally here cover a restart call that throws.
                 await RefreshDevicesAsync();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError($"ADB restart error: {ex.Message}");
+                StatusBannerText = $"Error restarting ADB: {ex.Message}";
+                StatusBannerColor = "#EF4444";
             }
             finally
             {
@@ -392,6 +398,10 @@ namespace Web2APKStudio.ViewModels
                 {
                     WirelessStatusText = $"Connection failed: {result.ErrorMessage}";
                 }
+            }
+            catch (Exception ex)
+            {
+                WirelessStatusText = $"Connection failed: {ex.Message}";
             }
             finally
             {
@@ -532,6 +542,10 @@ namespace Web2APKStudio.ViewModels
                     filterTag: LogFilterTag);
                 
                 DeviceLogs = logs;
+            }
+            catch (Exception ex)
+            {
+                DeviceLogs = $"Error: {ex.Message}";
             }
             finally
             {

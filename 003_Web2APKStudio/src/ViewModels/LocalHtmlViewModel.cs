@@ -691,17 +691,21 @@ namespace Web2APKStudio.ViewModels
             }
 
             // The service resolves paths, size and status for the chosen root. All displayed
-            // values below come from the returned result.
+            // values below come from the returned result, which becomes the active import.
             var updatedResult = _importService.SelectCandidateRoot(_lastImportResult, candidate);
+            _lastImportResult = updatedResult;
 
+            HasIndexHtml = true;
             Project.LocalHtmlDirectory = updatedResult.SelectedRootDirectory;
             Project.LocalHtmlEntryPoint = updatedResult.EntryPointRelativePath;
+            Project.DetectedFramework = updatedResult.FrameworkInfo?.FrameworkName ?? "Static HTML5";
             EntryPointFullPath = updatedResult.EntryPointFullPath;
             TotalFilesText = $"{updatedResult.TotalFiles} files ({updatedResult.FormattedSize})";
             ScanSummary = updatedResult.StatusMessage;
             IsBuildReady = updatedResult.IsBuildReady;
             ImportValidationStatus = updatedResult.ImportValidationStatus;
-            BuildRecommendation = updatedResult.FrameworkInfo.BuildRecommendation;
+            DetectedFrameworkName = updatedResult.FrameworkInfo?.FrameworkName ?? "Static HTML5";
+            BuildRecommendation = updatedResult.FrameworkInfo?.BuildRecommendation ?? "Static HTML assets ready for APK packaging.";
 
             MissingRequirements.Clear();
             if (updatedResult.FrameworkInfo != null)

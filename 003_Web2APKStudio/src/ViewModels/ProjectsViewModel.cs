@@ -32,13 +32,11 @@ public class ProjectsViewModel : ViewModelBase
         CreateNewProjectCommand = new RelayCommand(ExecuteCreateNew);
         OpenProjectCommand = new RelayCommand(async () => await ExecuteOpenAsync());
         SaveProjectCommand = new RelayCommand(async () => await _projectService.SaveProjectAsync());
-        // Opens a recent project, then goes to the Website URL step once the open call completes,
-        // whatever it returns.
+        // Opens a recent project, then goes to the Website URL step when it opened.
         OpenItemCommand = new RelayCommand<RecentProjectItem>(async item =>
         {
-            if (item != null)
+            if (item != null && await _projectService.OpenProjectAsync(item.FilePath))
             {
-                await _projectService.OpenProjectAsync(item.FilePath);
                 _navigationService.NavigateTo("WebsiteUrl");
             }
         });

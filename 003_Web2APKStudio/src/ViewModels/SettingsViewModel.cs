@@ -258,7 +258,9 @@ public class SettingsViewModel : ViewModelBase
         {
             Settings.CustomJavaHome = dlg.FolderName;
             _configService.Save();
-            _diagnosticService.RefreshDiagnosticsAsync();
+            // Runs the diagnostics refresh as the Refresh button does, so the tool status panel
+            // re-reads EnvironmentInfo once it completes.
+            RefreshDiagnosticsCommand.Execute(null);
             // Settings returns the same object, so raising its name makes bindings re-read its
             // sub-properties.
             OnPropertyChanged(nameof(Settings));
@@ -272,7 +274,7 @@ public class SettingsViewModel : ViewModelBase
         {
             Settings.CustomAndroidSdkPath = dlg.FolderName;
             _configService.Save();
-            _diagnosticService.RefreshDiagnosticsAsync();
+            RefreshDiagnosticsCommand.Execute(null);
             OnPropertyChanged(nameof(Settings));
         }
     }

@@ -48,8 +48,9 @@ namespace Web2APKStudio.ViewModels
             if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
                 !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
-                Project.WebUrl = "https://" + url;
+                url = "https://" + url;
             }
+            Project.WebUrl = url;
 
             _logger.LogSuccess($"URL validated: {Project.WebUrl}");
         }
