@@ -691,23 +691,23 @@ namespace Website2ApkBuilder.Infrastructure.Build
                     var versions = Directory.GetDirectories(buildToolsDir).OrderByDescending(x => Path.GetFileName(x));
                     foreach (var v in versions)
                     {
-                        string a2 = Path.Combine(v, "aapt2.exe");
+                        string aapt2 = Path.Combine(v, "aapt2.exe");
                         string d8 = Path.Combine(v, "d8.bat");
                         string d8Jar = Path.Combine(v, "lib", "d8.jar");
-                        string zal = Path.Combine(v, "zipalign.exe");
+                        string zipAlign = Path.Combine(v, "zipalign.exe");
                         string sign = Path.Combine(v, "apksigner.bat");
                         string signJar = Path.Combine(v, "lib", "apksigner.jar");
 
-                        if (File.Exists(a2) && File.Exists(zal))
+                        if (File.Exists(aapt2) && File.Exists(zipAlign))
                         {
                             if (File.Exists(d8Jar))
                             {
                                 if (File.Exists(signJar))
                                 {
-                                    tools.Aapt2 = a2;
+                                    tools.Aapt2 = aapt2;
                                     tools.D8 = d8;
                                     tools.D8Jar = d8Jar;
-                                    tools.ZipAlign = zal;
+                                    tools.ZipAlign = zipAlign;
                                     tools.ApkSigner = sign;
                                     tools.ApkSignerJar = signJar;
                                     break;
@@ -771,10 +771,10 @@ namespace Website2ApkBuilder.Infrastructure.Build
                 string? jdkDir = Path.GetDirectoryName(jdkPath);
                 if (!string.IsNullOrEmpty(jdkDir))
                 {
-                    string ja = Path.Combine(jdkDir, "javac.exe");
-                    string js = Path.Combine(jdkDir, "jarsigner.exe");
-                    if (File.Exists(ja)) tools.Javac = ja;
-                    if (File.Exists(js)) tools.Jarsigner = js;
+                    string javac = Path.Combine(jdkDir, "javac.exe");
+                    string jarsigner = Path.Combine(jdkDir, "jarsigner.exe");
+                    if (File.Exists(javac)) tools.Javac = javac;
+                    if (File.Exists(jarsigner)) tools.Jarsigner = jarsigner;
                 }
             }
 
@@ -791,8 +791,8 @@ namespace Website2ApkBuilder.Infrastructure.Build
             }
             if (string.IsNullOrEmpty(tools.Jarsigner))
             {
-                string fallbackJar = @"C:\Program Files\Eclipse Adoptium\jdk-17.0.20.101-hotspot\bin\jarsigner.exe";
-                if (File.Exists(fallbackJar)) tools.Jarsigner = fallbackJar;
+                string fallbackJarsigner = @"C:\Program Files\Eclipse Adoptium\jdk-17.0.20.101-hotspot\bin\jarsigner.exe";
+                if (File.Exists(fallbackJarsigner)) tools.Jarsigner = fallbackJarsigner;
             }
 
             return tools;

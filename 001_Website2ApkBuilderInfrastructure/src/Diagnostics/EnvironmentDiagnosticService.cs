@@ -172,19 +172,19 @@ namespace Website2ApkBuilder.Infrastructure.Diagnostics
                 // ANDROID_SDK_ROOT is used only when ANDROID_HOME is unset. If ANDROID_HOME is set
                 // but blank or points to a missing folder, the search falls through to Priority 3
                 // instead.
-                var android_home = Environment.GetEnvironmentVariable("ANDROID_HOME") ?? 
+                var androidHome = Environment.GetEnvironmentVariable("ANDROID_HOME") ?? 
                                    Environment.GetEnvironmentVariable("ANDROID_SDK_ROOT");
-                if (!string.IsNullOrWhiteSpace(android_home) && Directory.Exists(android_home))
+                if (!string.IsNullOrWhiteSpace(androidHome) && Directory.Exists(androidHome))
                 {
-                    sdkPath = android_home;
+                    sdkPath = androidHome;
                 }
             }
 
             // Priority 3: Standard Windows locations
             if (sdkPath == null)
             {
-                string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string standardSdk = Path.Combine(lad, "Android", "Sdk");
+                string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                string standardSdk = Path.Combine(localAppData, "Android", "Sdk");
                 if (Directory.Exists(standardSdk)) sdkPath = standardSdk;
             }
 

@@ -22,12 +22,12 @@ public class LoggerService : ILoggerService
             Timestamp = DateTime.Now
         };
 
-        var dispatcher = System.Windows.Application.Current;
-        if (dispatcher != null && dispatcher.Dispatcher != null && !dispatcher.Dispatcher.CheckAccess())
+        var application = System.Windows.Application.Current;
+        if (application != null && application.Dispatcher != null && !application.Dispatcher.CheckAccess())
         {
             // BeginInvoke queues without waiting, so the entry can appear after this call returns
             // and after entries logged directly on the UI thread.
-            dispatcher.Dispatcher.BeginInvoke(new Action(() =>
+            application.Dispatcher.BeginInvoke(new Action(() =>
             {
                 lock (Entries)
                 {

@@ -170,11 +170,11 @@ namespace Web2APKStudio.Controls
                 {
                     try
                     {
-                        var fileUri = uri.AbsoluteUri;
-                        if (_lastLoadedUrl != fileUri)
+                        var pageUri = uri.AbsoluteUri;
+                        if (_lastLoadedUrl != pageUri)
                         {
-                            _lastLoadedUrl = fileUri;
-                            PhoneWebBrowser.Navigate(fileUri);
+                            _lastLoadedUrl = pageUri;
+                            PhoneWebBrowser.Navigate(pageUri);
                         }
 
                         PreviewOverlayCard.Visibility = Visibility.Collapsed;
